@@ -17,6 +17,16 @@ internal static class App {
         return 1;
       }
     }
+    // Relaunched after a protected update: the updater's process id is handed on, and the usual
+    // start waits until that process has exited.
+    if (arguments.Length == 2 && arguments[0] == "--resume-after-update" && int.TryParse(arguments[1], out int updater)) {
+      try {
+        using System.Diagnostics.Process process = System.Diagnostics.Process.GetProcessById(updater);
+        process.WaitForExit();
+      } catch (ArgumentException) {
+        // The updater has already exited.
+      }
+    }
     VelopackApp.Build().SetAutoApplyOnStartup(false).Run();
     using System.Threading.Mutex mutex = new(true, "Local\\Kousei.Native.Library", out bool created);
     // A second instance in the same user session exits with 0 without opening a window.
