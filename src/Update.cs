@@ -177,7 +177,7 @@ sealed class DesktopUpdate
                 // Update.exe process it started, handed on to the relaunched Kousei.exe.
                 if (helper.ExitCode <= 1) throw new IOException("Could not prepare the protected installation.");
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-                    Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "Kousei.exe"))) {
+                    Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "Kousei.exe"))) {
                         UseShellExecute = false, ArgumentList = { "--resume-after-update", helper.ExitCode.ToString() } });
             }
             else
