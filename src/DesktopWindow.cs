@@ -129,7 +129,6 @@ internal sealed class DesktopWindow : Window {
   }
 
   async Task<JsonElement> Call(string expression) {
-    if (!ready) throw new IOException("The desktop page is not ready.");
     Guid id = Guid.NewGuid();
     TaskCompletionSource<JsonElement> done = new(TaskCreationOptions.RunContinuationsAsynchronously);
     calls.Add(id, done);
