@@ -19,7 +19,8 @@ public sealed class UpdateTests {
   readonly string storage = Directory.CreateTempSubdirectory("kousei-storage").FullName;
   int notified;
 
-  // Velopack's locator is process-wide, so the install it describes is set once, as App sets it.
+  // Velopack's locator is process-wide, so the install it describes is set once, with automatic
+  // apply off as in App.Main.
   static UpdateTests() {
     string version = SignedSource.Product + "." + SignedSource.Local.FilePrivatePart;
     VelopackApp.Build().SetLocator(new TestVelopackLocator("Kousei", version, Packages, Root, Root,
