@@ -22,10 +22,15 @@ internal sealed class DesktopSite : IDisposable
         routes = JsonSerializer.Deserialize<Dictionary<string, string>>(text)!;
         var record = Path.Combine(storage, "core.port");
         // Reusing the recorded port keeps Origin stable across runs; 0 lets the system pick one,
-        // which is read back and recorded.
+        // also when the recorded port is taken, which is read back and recorded.
         var offered = File.Exists(record) ? int.Parse(File.ReadAllText(record).Trim()) : 0;
         listener = new TcpListener(IPAddress.Loopback, offered);
-        listener.Start();
+        try { listener.Start(); }
+        catch (SocketException) when (offered != 0)
+        {
+            listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+        }
         offered = ((IPEndPoint)listener.LocalEndpoint).Port;
         Origin = new($"http://127.0.0.1:{offered}/");
         File.WriteAllText(record, offered.ToString());

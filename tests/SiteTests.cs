@@ -15,9 +15,7 @@ public sealed class SiteTests : IDisposable {
 
   public void Dispose() => site.Dispose();
 
-  /// <summary>
-  /// Sends a raw request and returns all that comes back before the site closes the connection.
-  /// </summary>
+  // Sends a raw request and returns all that comes back before the site closes the connection.
   static async Task<string> Send(DesktopSite site, string request) {
     using TcpClient client = new();
     await client.ConnectAsync("127.0.0.1", site.Origin.Port);
@@ -55,11 +53,13 @@ public sealed class SiteTests : IDisposable {
   }
 
   [Fact]
-  public void TheRecordedPortIsKept() {
+  public void TheRecordedPortIsKeptWhileItIsFree() {
     Uri first = site.Origin;
     site.Dispose();
     using DesktopSite second = new(Resources, storage);
     Assert.Equal(first, second.Origin);
+    using DesktopSite third = new(Resources, storage);
+    Assert.NotEqual(first, third.Origin);
   }
 
   [Fact]

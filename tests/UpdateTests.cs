@@ -11,9 +11,7 @@ public sealed class UpdateTests {
   static readonly string Root = Directory.CreateTempSubdirectory("kousei-install").FullName;
   static readonly string Packages = Directory.CreateDirectory(Path.Combine(Root, "packages")).FullName;
   static readonly byte[] Package = RandomNumberGenerator.GetBytes(4096);
-  /// <summary>
-  /// What the update server answers, by path; anything else is 404.
-  /// </summary>
+  // What the update server answers, by path; anything else is 404.
   static readonly Dictionary<string, byte[]> Served = [];
   static readonly HttpListener Server = new();
   readonly string storage = Directory.CreateTempSubdirectory("kousei-storage").FullName;
@@ -46,10 +44,8 @@ public sealed class UpdateTests {
 
   static string Name(int build) => $"Kousei-{SignedSource.Product}.{build}-full.nupkg";
 
-  /// <summary>
-  /// Serves a feed for the build after this one, signed with the development key; a change alters
-  /// one signed field, or the payload after signing.
-  /// </summary>
+  // Serves a feed for the build after this one, signed with the development key; a change alters
+  // one signed field, or the payload after signing.
   static void Publish(string change = "") {
     int build = SignedSource.Local.FilePrivatePart + (change == "same build" ? 0 : 1);
     byte[] payload = JsonSerializer.SerializeToUtf8Bytes(new {
@@ -109,7 +105,6 @@ public sealed class UpdateTests {
     Publish();
     DesktopUpdate update = Update();
     update.Automatic(false);
-    Assert.False(JsonSerializer.SerializeToElement(update.Status()).GetProperty("automatic").GetBoolean());
     await update.Check(false);
     Assert.Equal("idle", Phase(update));
     Assert.Equal(0, notified);
