@@ -85,9 +85,9 @@ internal sealed class DesktopSite : IDisposable
                 var payload = new byte[expected];
                 // Body bytes already read along with the header are copied first; the rest is read
                 // up to exactly Content-Length.
-                var first0 = Math.Min(expected, (int)buffer.Length - start);
-                Array.Copy(buffer.GetBuffer(), start, payload, 0, first0);
-                await stream.ReadExactlyAsync(payload.AsMemory(first0), timeout.Token);
+                var copied = Math.Min(expected, (int)buffer.Length - start);
+                Array.Copy(buffer.GetBuffer(), start, payload, 0, copied);
+                await stream.ReadExactlyAsync(payload.AsMemory(copied), timeout.Token);
                 using var rpc = JsonDocument.Parse(payload);
                 // Strips the 11-character "/mcp/vault/" prefix, e.g. "/mcp/vault/search" gives
                 // "search"; Clone keeps the element valid after rpc is disposed.
