@@ -160,11 +160,11 @@ sealed class DesktopHost
             throw new IOException("Symbolic links are unsupported in a shared library.");
     }
 
-    internal static async Task<object> ReadJsonElement(string file)
+    internal static async Task<JsonElement> ReadJsonElement(string file)
     {
         if (new FileInfo(file).Length > 100663296)
             throw new IOException("The shared object is too large.");
-        return JsonSerializer.Deserialize<JsonElement>(await File.ReadAllBytesAsync(file))!;
+        return JsonSerializer.Deserialize<JsonElement>(await File.ReadAllBytesAsync(file));
     }
 
     /// <summary>
@@ -217,7 +217,7 @@ sealed class DesktopHost
                 try { File.Move(tmp, file); }
                 catch (IOException) when (File.Exists(file))
                 {
-                    if (!JsonElement.DeepEquals((JsonElement)await ReadJsonElement(file), JsonSerializer.SerializeToElement(value)))
+                    if (!JsonElement.DeepEquals(await ReadJsonElement(file), JsonSerializer.SerializeToElement(value)))
                         throw new IOException("A different shared object already exists.");
                 }
             }
@@ -249,7 +249,7 @@ sealed class DesktopHost
         }
         // Every remaining action re-reads the manifest and requires the caller's owner to match
         // it. If the manifest is missing, the read throws.
-        if (Text((JsonElement)await ReadJsonElement(manifest), "owner") != Id(Text(data, "owner")))
+        if (Text(await ReadJsonElement(manifest), "owner") != Id(Text(data, "owner")))
             throw new IOException("The library owner changed.");
         if (action == "control-list")
         {
