@@ -324,9 +324,9 @@ sealed class DesktopHost
                     Mode = SqliteOpenMode.ReadOnly,
                     Pooling = false,
                 };
-                using var source0 = new SqliteConnection(sourceBuilder.ToString());
-                source0.Open();
-                using var legacyCommand = source0.CreateCommand();
+                using var source = new SqliteConnection(sourceBuilder.ToString());
+                source.Open();
+                using var legacyCommand = source.CreateCommand();
                 legacyCommand.CommandText = "SELECT data FROM articles ORDER BY rowid";
                 using var legacyRows = legacyCommand.ExecuteReader();
                 var legacyArticles = new List<string>();

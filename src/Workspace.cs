@@ -90,8 +90,7 @@ internal sealed class Workspace : Window {
     sql.ExecuteNonQuery();
     CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(
       null, Path.Combine(storage, "WebView2"));
-    Task[] opening = [Open(editor, environment, "index.html"), Open(capture, environment, "capture.html")];
-    await Task.WhenAll(opening);
+    await Task.WhenAll(Open(editor, environment, "index.html"), Open(capture, environment, "capture.html"));
     viewsReady = true;
     // Saving needs both the loaded views and the editor's "ready" request; each side enables the
     // button only if the other has already happened.
